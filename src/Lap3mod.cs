@@ -375,9 +375,6 @@ private class PizzaFace : Entity {
 
     public PizzaFace(Vector2 position, Level l) : base(position) {
         level = l;
-        // The hitbox setting is passed as the circle radius, despite being called a diameter
-        // elsewhere.
-        Collider = new Monocle.Circle((float)Lap3modModule.Settings.PizzaFaceHitbox, 0f, 0f);
         base.AddTag(Tags.Global);
         Position = position;
         pos = position;
@@ -500,6 +497,8 @@ private class PizzaFace : Entity {
         if (settings["Enabled"] == 1) {
             if (!enabled) {
                 enabled = true;
+                // The hitbox setting is passed as the circle radius, despite being called a diameter
+                // elsewhere. A chaser that was never enabled has no hitbox.
                 Collider = new Monocle.Circle((float) settings["Diameter"], 0f, 0f);
                 spawnTimer = settings["Delay"];
             }
