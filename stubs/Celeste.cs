@@ -51,11 +51,7 @@ public class Session
     public HashSet<EntityID> DoNotLoad = new();
     public HashSet<EntityID> Strawberries = new();
 
-    public Session(MapData map)
-    {
-        Map = map;
-        Level = map.Levels[0].Name;
-    }
+    public Session(MapData map) => (Map, Level) = (map, map.Levels[0].Name);
 
     public LevelData LevelData => Map.Levels.First(room => room.Name == Level);
 
@@ -118,11 +114,7 @@ public class LevelExit : Scene
     public readonly Mode ExitMode;
     private readonly Session session;
 
-    public LevelExit(Mode mode, Session session)
-    {
-        ExitMode = mode;
-        this.session = session;
-    }
+    public LevelExit(Mode mode, Session session) => (ExitMode, this.session) = (mode, session);
 
     public override void Update()
     {
@@ -330,16 +322,14 @@ public class Leader : Component
 
 public class Follower : Component
 {
-    public EntityID ParentEntityID;
     public Leader Leader;
     public float FollowDelay, DelayTimer;
-
-    public Follower(EntityID entityID) => ParentEntityID = entityID;
+    public Follower(EntityID entityID) { }
 }
 
 public class PlayerCollider : Component
 {
-    public Action<Player> OnCollide;
+    public readonly Action<Player> OnCollide;
     public PlayerCollider(Action<Player> onCollide) => OnCollide = onCollide;
 }
 

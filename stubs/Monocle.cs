@@ -17,8 +17,6 @@ public static class Engine
     public static float RawDeltaTime => 1f / 60f;
     public static float TimeRate = 1f;
     public static readonly List<(string What, Vector2 Where, Color Color)> Drawn = new();
-
-    /// <summary>Runs one frame of the current scene.</summary>
     public static void Update() => Scene?.Update();
 }
 
@@ -39,7 +37,7 @@ public class Scene
     public void Remove(Entity entity)
     {
         if (Entities.Remove(entity))
-            entity.Removed(this);
+            entity.Scene = null;
     }
 
     public bool OnInterval(float interval) =>
@@ -84,7 +82,7 @@ public class Entity
     public int Tag;
     public bool Active = true, Visible = true, Collidable = true;
     public Collider Collider;
-    public Scene Scene { get; private set; }
+    public Scene Scene { get; internal set; }
     private readonly List<Component> components = new();
 
     public Entity() { }
@@ -109,14 +107,10 @@ public class Entity
     }
 
     public T Get<T>() where T : Component => components.OfType<T>().FirstOrDefault();
-
     public T SceneAs<T>() where T : Scene => Scene as T;
-
     public void RemoveSelf() => Scene?.Remove(this);
 
     public virtual void Added(Scene scene) => Scene = scene;
-
-    public virtual void Removed(Scene scene) => Scene = null;
 
     public virtual void Update()
     {
@@ -132,7 +126,7 @@ public class Entity
                 component.Render();
     }
 
-    /// <summary>True when this entity, placed at <paramref name="at"/>, overlaps the collidable other.</summary>
+    // Only the other entity's Collidable counts.
     public bool CollideCheck(Entity other, Vector2 at) =>
         other != this && other.Collidable && Collider != null && other.Collider != null
         && Collider.Overlaps(at, other.Collider, other.Position);
@@ -221,9 +215,9 @@ public class Tween : Component
     private Ease.Easer easer;
     private float duration;
 
-    public static Tween Create(TweenMode mode, Ease.Easer easer = null, float duration = 1f, bool start = false)
+    public static Tween Create(TweenMode mode, Ease.Easer easer, float duration, bool start = false)
     {
-        Tween tween = new() { mode = mode, easer = easer ?? Ease.Linear, duration = duration, Active = false };
+        Tween tween = new() { mode = mode, easer = easer, duration = duration, Active = false };
         if (start)
             tween.Start();
         return tween;

@@ -277,17 +277,21 @@ public class ModTests : IDisposable
     private static LevelData BerryRoom(string name = "a", params EntityData[] more) =>
         Room(name, more.Append(Data("pizzaBerry", 1, 224, 94)).Append(Data("pizzaBerryCollectTrigger", 2, 300, 84)).ToArray());
 
-    [Fact]
-    public void Berry_follows_then_collects_once_in_the_trigger()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Berry_follows_then_collects_once_in_the_trigger_or_when_completed(bool completed)
     {
         Settings.EnablePizzaFace = false;
         Start(BerryRoom());
         Entity berry = All("PizzaBerry").Single();
         Player.X = 224f;
-        Run(1);
+        Run(30);
         Assert.Equal(1, Played("strawberry_touch"));
         Assert.Same(berry, Player.Leader.Followers.Single().Entity);
-        Player.X = 308f;
+        Assert.Equal(0, Played("strawberry_get"));
+        level.Completed = completed;
+        Player.X = completed ? 224f : 308f;
         Run(60);
         EntityID id = new("a", 1);
         Assert.Equal(1, Played("strawberry_get"));
@@ -296,19 +300,6 @@ public class ModTests : IDisposable
         Assert.True(SaveData.Instance.CheckStrawberry(id));
         Assert.Null(berry.Scene);
         Assert.Empty(Player.Leader.Followers);
-    }
-
-    [Fact]
-    public void Berry_collects_when_the_level_is_completed()
-    {
-        Settings.EnablePizzaFace = false;
-        Start(BerryRoom());
-        Player.X = 224f;
-        Run(30);
-        Assert.Equal(0, Played("strawberry_get"));
-        level.Completed = true;
-        Run(1);
-        Assert.Equal(1, Played("strawberry_get"));
     }
 
     [Fact]
