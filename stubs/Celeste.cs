@@ -1,5 +1,4 @@
-// Stand-in for the host game (Celeste): rooms, the player, the entities and components the mod uses,
-// written from the mod's calls. No device is here: drawing lands in Engine.Drawn, sound in Audio.Played.
+// Stand-in for the host game (Celeste): rooms, the player and what the mod uses. Sound lands in Audio.Played.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -231,7 +230,7 @@ public class Player : Entity
         return body;
     }
 
-    /// <summary>Moves one pixel at a time and stops at a collidable Solid; true when stopped.</summary>
+    // One pixel at a time, stopping at a collidable Solid.
     public bool MoveH(float amount) => Move(new Vector2(Math.Sign(amount), 0f), Math.Abs(amount));
 
     public bool MoveV(float amount) => Move(new Vector2(0f, Math.Sign(amount)), Math.Abs(amount));
@@ -248,7 +247,7 @@ public class Player : Entity
         return false;
     }
 
-    /// <summary>Runs its components, then the PlayerCollider of each entity it overlaps and OnEnter of each Trigger it enters.</summary>
+    // Calls the PlayerCollider of each entity it overlaps and OnEnter of each Trigger it enters.
     public override void Update()
     {
         base.Update();

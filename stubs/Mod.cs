@@ -1,5 +1,4 @@
-// Stand-in for the host's mod loader (Celeste.Mod), its generated hook events (On.Celeste) and its
-// audio (FMOD.Studio), written from the mod's calls. It loads a mod folder the way the loader does.
+// Stand-in for the host's mod loader (Celeste.Mod), hook events (On.Celeste) and audio (FMOD.Studio).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -83,7 +82,7 @@ namespace Celeste.Mod
 
         public static void Unload(EverestModule module) => module.Unload();
 
-        /// <summary>Creates the registered custom entity for the data, or null when no mod registers its name.</summary>
+        // Null when no mod registers the data's name.
         public static Entity CreateEntity(EntityData data, string room)
         {
             if (!entities.TryGetValue(data.Name, out Type type))
@@ -112,6 +111,7 @@ namespace On.Celeste
 {
     using Level_ = global::Celeste.Level;
     using Player_ = global::Celeste.Player;
+    using PlayerDeadBody_ = global::Celeste.PlayerDeadBody;
 
     // Each hook wraps the ones added before it; the innermost orig is the stand-in's own body.
     public static class Level
@@ -126,14 +126,14 @@ namespace On.Celeste
 
     public static class Player
     {
-        public delegate global::Celeste.PlayerDeadBody orig_Die(Player_ self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
-        public delegate global::Celeste.PlayerDeadBody hook_Die(orig_Die orig, Player_ self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
+        public delegate PlayerDeadBody_ orig_Die(Player_ self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
+        public delegate PlayerDeadBody_ hook_Die(orig_Die orig, Player_ self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
         public static event hook_Die Die;
         public delegate void orig_Added(Player_ self, Scene scene);
         public delegate void hook_Added(orig_Added orig, Player_ self, Scene scene);
         public static event hook_Added Added;
 
-        internal static global::Celeste.PlayerDeadBody RunDie(Player_ self, Vector2 direction, bool even, bool register, orig_Die body) =>
+        internal static PlayerDeadBody_ RunDie(Player_ self, Vector2 direction, bool even, bool register, orig_Die body) =>
             (Die?.GetInvocationList().Cast<hook_Die>().Aggregate(body, (inner, hook) => (s, d, e, r) => hook(inner, s, d, e, r)) ?? body)(self, direction, even, register);
 
         internal static void RunAdded(Player_ self, Scene scene, orig_Added body) =>

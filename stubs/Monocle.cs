@@ -1,5 +1,4 @@
-// Stand-in for the host's engine (Monocle): a plain scene of entities and components, written from
-// the mod's calls. Nothing is drawn; what would be drawn is recorded in Engine.Drawn.
+// Stand-in for the host's engine (Monocle). Nothing is drawn: what would be is recorded in Engine.Drawn.
 using System;
 using System.Collections;
 using System.Collections.Generic;
