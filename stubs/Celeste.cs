@@ -258,10 +258,12 @@ public class Player : Entity
             bool overlaps = entity.Scene != null && CollideCheck(entity);
             if (overlaps)
                 entity.Get<PlayerCollider>()?.OnCollide(this);
-            if (entity is Trigger trigger && overlaps && inside.Add(trigger))
+            if (entity is not Trigger trigger)
+                continue;
+            if (!overlaps)
+                inside.Remove(trigger);
+            else if (inside.Add(trigger))
                 trigger.OnEnter(this);
-            else if (entity is Trigger left && !overlaps)
-                inside.Remove(left);
         }
     }
 }

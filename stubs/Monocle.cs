@@ -307,7 +307,8 @@ public class SpriteBank
         foreach (XElement anim in xml.Elements())
         {
             string[] range = ((string)anim.Attribute("frames") ?? "0").Split('-');
-            var frames = Enumerable.Range(int.Parse(range[0]), int.Parse(range[^1]) - int.Parse(range[0]) + 1)
+            int first = int.Parse(range[0]), last = int.Parse(range[^1]);
+            var frames = Enumerable.Range(first, last - first + 1)
                 .Select(i => atlas[(string)xml.Attribute("path") + (string)anim.Attribute("path") + i.ToString("00")]).ToArray();
             sprite.Animations[(string)anim.Attribute("id")] = (frames, (float)anim.Attribute("delay"), anim.Name.LocalName == "Loop");
         }
