@@ -404,6 +404,12 @@ private class PizzaFace : Entity {
         }
     }
 
+    // The looping rumble ends with the level, so a fresh load's chaser does not add to it.
+    public override void SceneEnd(Scene scene) {
+        base.SceneEnd(scene);
+        Audio.Stop(rumble);
+    }
+
     public void Death(Player p) {
         // Kills only after the post-spawn delay has ended and while the player has control, so
         // cutscenes and respawns are not punished.

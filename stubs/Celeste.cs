@@ -165,6 +165,12 @@ public static class Audio
         return instance;
     }
 
+    public static void Stop(EventInstance instance, bool allowFadeOut = true)
+    {
+        if (instance != null)
+            instance.Stopped = true;
+    }
+
     public static void SetParameter(EventInstance instance, string param, float value)
     {
         if (instance != null && param != null)

@@ -143,11 +143,12 @@ namespace On.Celeste
 
 namespace FMOD.Studio
 {
-    /// <summary>A played event: its path and the parameters set on it. No bank is loaded or heard.</summary>
+    /// <summary>A played event: its path, the parameters set on it and whether it was stopped. No bank is loaded or heard.</summary>
     public class EventInstance
     {
         public readonly string Path;
         public readonly Dictionary<string, float> Parameters = new();
+        public bool Stopped;
         public EventInstance(string path) => Path = path;
         public void setParameterValue(string name, float value) => Parameters[name] = value;
     }

@@ -11,7 +11,9 @@ namespace Monocle;
 
 public static class Engine
 {
-    public static Scene Scene { get; set; }
+    private static Scene scene;
+    // A scene that is replaced ends at once.
+    public static Scene Scene { get => scene; set { if (scene != value) scene?.End(); scene = value; } }
     public static float DeltaTime => RawDeltaTime * TimeRate;
     public static float RawDeltaTime => 1f / 60f;
     public static float TimeRate = 1f;
@@ -51,6 +53,12 @@ public class Scene
     }
 
     protected virtual bool UpdatesNow(Entity entity) => true;
+
+    public void End()
+    {
+        foreach (Entity entity in Entities.ToArray())
+            entity.SceneEnd(this);
+    }
 
     public virtual void Render()
     {
@@ -110,6 +118,7 @@ public class Entity
     public void RemoveSelf() => Scene?.Remove(this);
 
     public virtual void Added(Scene scene) => Scene = scene;
+    public virtual void SceneEnd(Scene scene) { }
 
     public virtual void Update()
     {

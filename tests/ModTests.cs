@@ -162,6 +162,7 @@ public class ModTests : IDisposable
         Assert.NotSame(level, Engine.Scene);
         Assert.Equal("a", ((Level)Engine.Scene).Session.Level);
         Assert.Single(All("PizzaFace"));
+        Assert.True(Rumble.Stopped);
     }
 
     [Fact]
