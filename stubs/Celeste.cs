@@ -165,7 +165,7 @@ public static class Audio
         return instance;
     }
 
-    public static void Stop(EventInstance instance, bool allowFadeOut = true)
+    public static void Stop(EventInstance instance)
     {
         if (instance != null)
             instance.Stopped = true;
