@@ -489,11 +489,11 @@ private class PizzaFace : Entity {
     }
 
     public override void Update() {
-        Player tracker = Scene.Tracker.GetEntity<Player>();
-        if (tracker != null && !tracker.Dead) {
+        Player player = Scene.Tracker.GetEntity<Player>();
+        if (player != null && !player.Dead) {
             // Only a living player updates the flag, so blocks keep their state during the death
             // animation.
-            berryflag = tracker.Leader.Followers.Any(follower => follower.Entity is PizzaBerry);
+            berryflag = player.Leader.Followers.Any(follower => follower.Entity is PizzaBerry);
         }
         // Until a trigger fires, the menu settings are applied every frame; after one, the trigger
         // values stay in force.
@@ -520,18 +520,18 @@ private class PizzaFace : Entity {
                 }
             }
         }
-        if (tracker != null && !level.Session.Level.StartsWith("credits") && enabled) {
+        if (player != null && !level.Session.Level.StartsWith("credits") && enabled) {
             // The circle is rebuilt whenever the configured size changes.
             if (Collider.HalfSize.X != settings["Diameter"]) {
                 Collider = new Monocle.Circle((float) settings["Diameter"], 0f, 0f);
             }
             // Once the respawn finishes, the chaser restarts from the player.
-            if (waitForPlayer && !tracker.JustRespawned) {
+            if (waitForPlayer && !player.JustRespawned) {
                 waitForPlayer = false;
                 resetpos();
                 return;
             }
-            if (!tracker.InControl) {
+            if (!player.InControl) {
                 return;
             }
             // Spawn timer states: above 0 counts frames down, 0 spawns once, -1 means chasing.
@@ -543,7 +543,7 @@ private class PizzaFace : Entity {
                 spawnTimer = -1;
                 Audio.Play("event:/miveTo/pizzaface_laugh_2");
             }
-            else if (!tracker.JustRespawned) {
+            else if (!player.JustRespawned) {
                 // Leaves a red trail every 0.2 seconds while chasing.
                 if (Scene.OnInterval(0.2f))
                 {
@@ -556,7 +556,7 @@ private class PizzaFace : Entity {
                 else
                 {
                     // Aims 9 pixels above the player's position.
-                    tweento(tracker.Position - new Vector2(0f, 9f));
+                    tweento(player.Position - new Vector2(0f, 9f));
                 }
             }
         }
@@ -572,19 +572,19 @@ private class PizzaFace : Entity {
             // Pause after reset is five times the delay setting in frames; delay 15 gives 75
             // frames, which is 1.25 seconds at 60 frames per second.
             chaseTimer = settings["Delay"] * 5;
-            Player tracker = Scene.Tracker.GetEntity<Player>();
+            Player player = Scene.Tracker.GetEntity<Player>();
             mySprite.Color = Color.White * 0f;
             Audio.SetParameter(rumble, "fade", 0);
-            if (tracker != null) {
-                pos = tracker.Position - new Vector2(0f, 9f);
-                Position = tracker.Position - new Vector2(0f, 9f);
+            if (player != null) {
+                pos = player.Position - new Vector2(0f, 9f);
+                Position = player.Position - new Vector2(0f, 9f);
             }
             // With no player, or while the player is still respawning, the reset is deferred to
             // Update.
-            if (tracker == null) {
+            if (player == null) {
                 waitForPlayer = true;
             }
-            else if (tracker.JustRespawned) {
+            else if (player.JustRespawned) {
                 waitForPlayer = true;
             }
             else {
