@@ -134,10 +134,10 @@ private class PizzaBlock : Solid
     {
         // Draws one 8x8 tile per cell, so a 24x16 block draws 3x2 tiles; passable blocks are drawn
         // at 25% opacity.
-        float num = base.Collider.Width / 8f;
-        float num2 = base.Collider.Height / 8f;
-        for (int i = 0; i < num; i++) {
-            for (int j = 0; j < num2; j++) {
+        float columns = base.Collider.Width / 8f;
+        float rows = base.Collider.Height / 8f;
+        for (int i = 0; i < columns; i++) {
+            for (int j = 0; j < rows; j++) {
                 float s = 0.25f;
                 if (Collidable) {
                     s = 1f;
@@ -169,7 +169,7 @@ private class PizzaBerry : Entity, IStrawberry {
     private VertexLight light;
     private Tween lightTween;
     private Wiggler wiggler;
-    private int num;
+    private int frames;
 
     public PizzaBerry(EntityData data, Vector2 offset, EntityID gid) {
         collected = false;
@@ -206,10 +206,10 @@ private class PizzaBerry : Entity, IStrawberry {
     }
 
     public void OnAnimate(string s) {
-        num++;
+        frames++;
         // Pulses the light and sound once every 30 animation frames.
-        if (num == 30) {
-            num = 0;
+        if (frames == 30) {
+            frames = 0;
             lightTween.Start();
 
             if (!collected && (CollideCheck<FakeWall>() || CollideCheck<Solid>())) {
@@ -297,7 +297,7 @@ private class PizzaBerry : Entity, IStrawberry {
 //This block manages displaying the pizzaface settings that are changed.
 private class PizzaSettingDisplay : Entity {
     private float timer;
-    public float num;
+    public float count;
     private string text;
     private float lerp;
     private float width;
@@ -315,9 +315,9 @@ private class PizzaSettingDisplay : Entity {
     /// by 0.7.
     /// </summary>
     public void UpdateCount(float value, string measure) {
-        num = value;
+        count = value;
         text = measure;
-        width = Lap3modModule.Settings.SettingScale / 10f * (ActiveFont.Measure(text + ": " + num) + new Vector2(40f, 0f)).X;
+        width = Lap3modModule.Settings.SettingScale / 10f * (ActiveFont.Measure(text + ": " + count) + new Vector2(40f, 0f)).X;
         // A timer is only started in WhenUpdated mode; in OnlyPaused mode the panel appears only
         // while paused.
         if (Lap3modModule.Settings.SettingVisibility == Lap3modModuleSettings.ShowSettings.WhenUpdated) {
@@ -347,7 +347,7 @@ private class PizzaSettingDisplay : Entity {
     public override void Render() {
         // Slides in from the right edge of the 1920-wide HUD by its own width.
         Vector2 position = Calc.Round(Vector2.Lerp(new Vector2(1920, base.Y), new Vector2(1920 - width, base.Y), Ease.CubeOut(lerp)));
-        ActiveFont.DrawOutline(text + ": " + num, new Vector2(position.X + 5f, base.Y - 25), Vector2.Zero, Vector2.One * (Lap3modModule.Settings.SettingScale / 10f), Color.White, 2f, Color.Black);
+        ActiveFont.DrawOutline(text + ": " + count, new Vector2(position.X + 5f, base.Y - 25), Vector2.Zero, Vector2.One * (Lap3modModule.Settings.SettingScale / 10f), Color.White, 2f, Color.Black);
     }
 }
 
@@ -393,14 +393,14 @@ private class PizzaFace : Entity {
             { "Delay", Lap3modModule.Settings.PizzaSpawnTime },
             { "Diameter", Lap3modModule.Settings.PizzaFaceHitbox }
         };
-        float num = 0f;
+        float row = 0f;
         // One display per setting key, stacked 60 scaled pixels apart from y=40, in dictionary
         // insertion order.
         foreach (string key in settings.Keys) {
-            PizzaSettingDisplay pizzaSettingDisplay = new PizzaSettingDisplay(num * 60f * (Lap3modModule.Settings.SettingScale / 10f) + 40f, level);
+            PizzaSettingDisplay pizzaSettingDisplay = new PizzaSettingDisplay(row * 60f * (Lap3modModule.Settings.SettingScale / 10f) + 40f, level);
             level.Add(pizzaSettingDisplay);
             display.Add(key, pizzaSettingDisplay);
-            num += 1f;
+            row += 1f;
         }
     }
 
