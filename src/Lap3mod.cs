@@ -68,18 +68,15 @@ private static void OnLevelLoadLevel(On.Celeste.Level.orig_LoadLevel orig, Level
 /// the invincibility assist unless forced, and not in state 18.
 /// </summary>
 private static PlayerDeadBody onPlayerDie(On.Celeste.Player.orig_Die orig, Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats) {
-    bool flag = false;
     if (!self.Dead && (evenIfInvincible || !SaveData.Instance.Assists.Invincible) && self.StateMachine.State != 18) {
-        flag = self.Leader.Followers.Any(follower => follower.Entity is PizzaBerry);
-        if (flag) {
+        if (self.Leader.Followers.Any(follower => follower.Entity is PizzaBerry)) {
             Follower pfollower = self.Leader.Followers.Find(follower => follower.Entity is PizzaBerry);
             PBerry = pfollower.Entity as PizzaBerry;
         }
     }
     // The berry is stashed before the original death runs, because dying strips the followers from
     // the leader.
-    PlayerDeadBody death = orig(self, direction, evenIfInvincible, registerDeathInStats);
-    return death;
+    return orig(self, direction, evenIfInvincible, registerDeathInStats);
 }
 
 /// <summary>
@@ -280,11 +277,7 @@ private class PizzaBerry : Entity, IStrawberry {
             // has run out, matching the game's usual strawberry order.
             if (Follower.Leader != null && Follower.DelayTimer <= 0f && StrawberryRegistry.IsFirstStrawberry(this)) {
                 Player player = Follower.Leader.Entity as Player;
-                bool flag = false;
                 if (player != null && player.Scene != null && !player.StrawberriesBlocked && ((Scene as Level).Completed || player.CollideCheck<pizzaBerryCollectTrigger>())) {
-                    flag = true;
-                }
-                if (flag) {
                     OnCollect();
                 }
             }
