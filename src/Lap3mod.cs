@@ -56,7 +56,7 @@ private static void OnLevelLoadLevel(On.Celeste.Level.orig_LoadLevel orig, Level
     // A fresh load (not a room transition) adds a new global chaser; transitions and respawns only
     // reset the existing one, since its Global tag keeps it alive across rooms.
     if (playerIntro != Player.IntroTypes.Transition && isFromLoader) {
-        level.Add(new PizzaFace(new Vector2(0f, 0f), level));
+        level.Add(new PizzaFace(Vector2.Zero, level));
     }
     else {
         level.Tracker.GetEntity<PizzaFace>()?.resetpos();
@@ -120,7 +120,7 @@ private class PizzaBlock : Solid
     }
 
     public PizzaBlock(EntityData data, Vector2 offset)
-    : this(data.Position + offset, (float)data.Width, (float)data.Height) {
+    : this(data.Position + offset, data.Width, data.Height) {
         d = data;
         // Solid state follows whether the player carries the berry, flipped when "invert" is set:
         // carrying with invert off gives solid, carrying with invert on gives passable.
@@ -498,7 +498,7 @@ private class PizzaFace : Entity {
                 enabled = true;
                 // The hitbox setting is passed as the circle radius, despite being called a diameter
                 // elsewhere. A chaser that was never enabled has no hitbox.
-                Collider = new Monocle.Circle((float) settings["Diameter"], 0f, 0f);
+                Collider = new Monocle.Circle(settings["Diameter"], 0f, 0f);
                 spawnTimer = settings["Delay"];
             }
         }
@@ -516,7 +516,7 @@ private class PizzaFace : Entity {
         if (player != null && !level.Session.Level.StartsWith("credits") && enabled) {
             // The circle is rebuilt whenever the configured size changes.
             if (Collider.HalfSize.X != settings["Diameter"]) {
-                Collider = new Monocle.Circle((float) settings["Diameter"], 0f, 0f);
+                Collider = new Monocle.Circle(settings["Diameter"], 0f, 0f);
             }
             // Once the respawn finishes, the chaser restarts from the player.
             if (waitForPlayer && !player.JustRespawned) {
