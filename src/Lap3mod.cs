@@ -70,8 +70,7 @@ private static void OnLevelLoadLevel(On.Celeste.Level.orig_LoadLevel orig, Level
 private static PlayerDeadBody onPlayerDie(On.Celeste.Player.orig_Die orig, Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats) {
     if (!self.Dead && (evenIfInvincible || !SaveData.Instance.Assists.Invincible) && self.StateMachine.State != 18) {
         if (self.Leader.Followers.Any(follower => follower.Entity is PizzaBerry)) {
-            Follower pfollower = self.Leader.Followers.Find(follower => follower.Entity is PizzaBerry);
-            PBerry = pfollower.Entity as PizzaBerry;
+            PBerry = self.Leader.Followers.Find(follower => follower.Entity is PizzaBerry).Entity as PizzaBerry;
         }
     }
     // The berry is stashed before the original death runs, because dying strips the followers from
@@ -636,8 +635,7 @@ private class pizzaFaceSettings : Trigger {
     {   
         // With needBerry set, the trigger applies only while the player carries the berry.
         if (d.Bool("needBerry")) {
-            bool pberry = player.Leader.Followers.Any(follower => follower.Entity is PizzaBerry);
-            if (pberry) {
+            if (player.Leader.Followers.Any(follower => follower.Entity is PizzaBerry)) {
                 base.Scene.Tracker.GetEntity<PizzaFace>()?.changeSettings(d.Bool("enabled"), d.Bool("forceGoldDeath"), d.Int("speed"), d.Int("spawnDelay"), d.Int("diameter"), true);
             }
         }
